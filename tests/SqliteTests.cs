@@ -82,9 +82,14 @@ namespace RENVILIN.Data.Tests
         [Fact]
         public void CommitKeepsAndRollbackDrops()
         {
-            using (var source = OpenWithTable(NewFile()))
+            string file = NewFile();
+            using (var source = OpenWithTable(file))
+            using (var other = OpenWithTable(file))
             {
                 source.BeginTransaction();
+                // At ReadCommitted the begun transaction holds no write lock until it writes.
+                other.CommandText = "INSERT INTO t (id) VALUES (0)";
+                other.ExecuteNonQuery();
                 source.CommandText = "INSERT INTO t (id) VALUES (1)";
                 source.ExecuteNonQuery();
                 source.CommitTransaction();
@@ -94,7 +99,7 @@ namespace RENVILIN.Data.Tests
                 source.ExecuteNonQuery();
                 source.RollBackTransaction();
 
-                Assert.Equal(1L, source.ExecuteScalar("SELECT COUNT(*) FROM t"));
+                Assert.Equal(2L, source.ExecuteScalar("SELECT COUNT(*) FROM t"));
             }
         }
     }

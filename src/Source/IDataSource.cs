@@ -237,9 +237,8 @@ namespace RENVILIN.Data.Source
         public void BeginTransaction()
         {
             // The transaction is attached only to the shared Command, so commands created
-            // elsewhere on this connection do not join it. IsolationLevel is not passed, so the
-            // provider's default level is used.
-            Command.Transaction = Connection.BeginTransaction();
+            // elsewhere on this connection do not join it. It runs at the IsolationLevel field.
+            Command.Transaction = Connection.BeginTransaction(IsolationLevel);
         }
 
         /// <summary>
