@@ -172,9 +172,10 @@ namespace SqlServerStub
             {
                 string login = LoginString(d, 40), database = LoginString(d, 68);
                 byte[] pw = new byte[BitConverter.ToUInt16(d, 46) * 2];
+                int at = BitConverter.ToUInt16(d, 44);
                 for (int i = 0; i < pw.Length; i++)
                 {
-                    int b = d[BitConverter.ToUInt16(d, 44) + i] ^ 0xA5;
+                    int b = d[at + i] ^ 0xA5;
                     pw[i] = (byte)((b << 4 | b >> 4) & 0xFF);
                 }
                 if (login != server.user || Encoding.Unicode.GetString(pw) != server.password)
@@ -474,15 +475,16 @@ namespace SqlServerStub
             private void TransactionRequest(ushort request)
             {
                 string sql = request == 5 ? "BEGIN" : request == 7 ? "COMMIT" : request == 8 ? "ROLLBACK" : null;
+                if (sql == null)
+                {
+                    Error(0, 16, "Transaction request " + request + " is not supported.", 0xFD);
+                    return;
+                }
                 try
                 {
-                    if (sql == null)
-                    {
-                        throw new NotSupportedException("Transaction request " + request + " is not supported.");
-                    }
                     Exec(sql);
                 }
-                catch (Exception ex) when (ex is SQLiteException || ex is NotSupportedException)
+                catch (SQLiteException ex)
                 {
                     Error(0, 16, ex.Message, 0xFD);
                     return;
