@@ -125,6 +125,7 @@ namespace RENVILIN.Data.Source
             };
             Stopwatch sw = new Stopwatch();
             string message = null;
+            bool abandoned = false;
             // Opening runs on a separate thread so the caller can give up after timeout seconds,
             // even when the SqlClient connect timeout is longer.
             Thread thread = new Thread(() =>
@@ -134,9 +135,18 @@ namespace RENVILIN.Data.Source
                     // The stopwatch starts inside the thread, so the wait below measures from the
                     // moment the thread first runs.
                     sw.Start();
-                    Connection = new SqlConnection(builder.ConnectionString);
-                    (Connection as SqlConnection).Open();
+                    SqlConnection connection = new SqlConnection(builder.ConnectionString);
+                    Connection = connection;
+                    connection.Open();
                     Command = Connection.CreateCommand() as SqlCommand;
+                    lock (builder)
+                    {
+                        // The wait has already given up on this open, so nobody else will release it.
+                        if (abandoned)
+                        {
+                            connection.Dispose();
+                        }
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -160,8 +170,12 @@ namespace RENVILIN.Data.Source
                 continue;
             }
             // Connection may still be null if the thread has not reached its assignment when the
-            // wait ends.
-            if (Connection.State != ConnectionState.Open)
+            // wait ends; an open that is not done by now is abandoned and released when it ends.
+            lock (builder)
+            {
+                abandoned = Connection?.State != ConnectionState.Open;
+            }
+            if (abandoned)
             {
                 if (string.IsNullOrEmpty(message))
                 {
@@ -194,14 +208,24 @@ namespace RENVILIN.Data.Source
             };
             Stopwatch sw = new Stopwatch();
             string message = null;
+            bool abandoned = false;
             Thread thread = new Thread(() =>
             {
                 try
                 {
                     sw.Start();
-                    Connection = new SqlConnection(builder.ConnectionString);
-                    (Connection as SqlConnection).Open();
+                    SqlConnection connection = new SqlConnection(builder.ConnectionString);
+                    Connection = connection;
+                    connection.Open();
                     Command = Connection.CreateCommand() as SqlCommand;
+                    lock (builder)
+                    {
+                        // The wait has already given up on this open, so nobody else will release it.
+                        if (abandoned)
+                        {
+                            connection.Dispose();
+                        }
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -220,7 +244,11 @@ namespace RENVILIN.Data.Source
                 }
                 continue;
             }
-            if (Connection.State != ConnectionState.Open)
+            lock (builder)
+            {
+                abandoned = Connection?.State != ConnectionState.Open;
+            }
+            if (abandoned)
             {
                 if (string.IsNullOrEmpty(message))
                 {
