@@ -138,7 +138,7 @@ namespace RENVILIN.Data.Source
                     SqlConnection connection = new SqlConnection(builder.ConnectionString);
                     Connection = connection;
                     connection.Open();
-                    Command = Connection.CreateCommand() as SqlCommand;
+                    Command = Connection.CreateCommand();
                     lock (builder)
                     {
                         // The wait has already given up on this open, so nobody else will release it.
@@ -217,7 +217,7 @@ namespace RENVILIN.Data.Source
                     SqlConnection connection = new SqlConnection(builder.ConnectionString);
                     Connection = connection;
                     connection.Open();
-                    Command = Connection.CreateCommand() as SqlCommand;
+                    Command = Connection.CreateCommand();
                     lock (builder)
                     {
                         // The wait has already given up on this open, so nobody else will release it.

@@ -104,7 +104,7 @@ namespace RENVILIN.Data.Source
             };
             Connection = new SQLiteConnection(builder.ConnectionString);
             Connection.Open();
-            Command = Connection.CreateCommand() as SQLiteCommand;
+            Command = Connection.CreateCommand();
         }
     }
 }
