@@ -167,7 +167,6 @@ namespace RENVILIN.Data.Source
                 {
                     break;
                 }
-                continue;
             }
             // Connection may still be null if the thread has not reached its assignment when the
             // wait ends; an open that is not done by now is abandoned and released when it ends.
@@ -242,7 +241,6 @@ namespace RENVILIN.Data.Source
                 {
                     break;
                 }
-                continue;
             }
             lock (builder)
             {
