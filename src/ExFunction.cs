@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Linq;
 using System.Text;
 
 namespace RENVILIN.Data
@@ -45,7 +44,7 @@ namespace RENVILIN.Data
             // Counts bytes in the system's default ANSI code page, so the result depends on the
             // machine's locale; with a double-byte code page a CJK character counts 2 and an ASCII
             // letter 1.
-            return System.Text.Encoding.Default.GetByteCount(obj);
+            return Encoding.Default.GetByteCount(obj);
         }
 
 
@@ -61,15 +60,14 @@ namespace RENVILIN.Data
             {
                 return null;
             }
-            var chars = obj.ToArray();
             var str = new StringBuilder();
             int cur = 0;
-            for (int i = 0; i < chars.Length; i++)
+            for (int i = 0; i < obj.Length; i++)
             {
-                var c = chars[i];
+                var c = obj[i];
                 // Each character is measured alone, so a surrogate pair is counted as two separate
                 // chars rather than as one code point.
-                cur += System.Text.Encoding.Default.GetByteCount(new char[] { c });
+                cur += Encoding.Default.GetByteCount(new char[] { c });
                 // Stops before the character that would overflow, so the result never exceeds
                 // length bytes; with 2-byte CJK characters and length 5, "ab中文字" keeps "ab中" (4
                 // bytes). A zero or negative length gives an empty string.
